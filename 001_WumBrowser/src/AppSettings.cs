@@ -1,6 +1,7 @@
 /*
- * Settings are read from a settings.json beside the program if present, else from the per-user
- * data folder, and always written to the per-user folder. Load turns any failure into defaults,
+ * Settings are read from the per-user data folder once a settings.json exists there, else from a
+ * settings.json beside the program, the first-run default; they are always written to the
+ * per-user folder. Load turns any failure into defaults,
  * and Normalize runs after every load and before every save.
  */
 using System.Text.Json;
@@ -24,7 +25,8 @@ sealed class AppSettings
         AppSettings? settings = null;
         try
         {
-            var path = File.Exists(BundledSettingsPath) ? BundledSettingsPath : Path.Combine(AppStorage.Root, "settings.json");
+            var userPath = Path.Combine(AppStorage.Root, "settings.json");
+            var path = File.Exists(userPath) || !File.Exists(BundledSettingsPath) ? userPath : BundledSettingsPath;
             settings = new AppSettings { SettingsBaseDirectory = Path.GetDirectoryName(path) ?? AppContext.BaseDirectory };
             if (File.Exists(path))
             {
@@ -49,8 +51,8 @@ sealed class AppSettings
 
     public void Save()
     {
-        // Roots are saved as absolute paths, but a bundled file beside the program still wins on
-        // the next load.
+        // Roots are saved as absolute paths, and this per-user file is the one the next load
+        // reads.
         Normalize();
         Directory.CreateDirectory(AppStorage.Root);
         File.WriteAllText(Path.Combine(AppStorage.Root, "settings.json"), JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));

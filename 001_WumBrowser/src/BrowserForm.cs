@@ -12,10 +12,10 @@ namespace WumBrowser;
 
 sealed class BrowserForm : Form
 {
-    private static readonly Color Navy = Color.FromArgb(24, 53, 82);
-    private static readonly Color Blue = Color.FromArgb(31, 78, 121);
-    private static readonly Color Orange = Color.FromArgb(201, 111, 31);
-    private static readonly Color Canvas = Color.FromArgb(242, 246, 250);
+    internal static readonly Color Navy = Color.FromArgb(24, 53, 82);
+    internal static readonly Color Blue = Color.FromArgb(31, 78, 121);
+    internal static readonly Color Orange = Color.FromArgb(201, 111, 31);
+    internal static readonly Color Canvas = Color.FromArgb(242, 246, 250);
 
     /// <summary>
     /// Loaded once in the constructor and shared with ModelLibrary, DetailForm and the Solvoro
@@ -214,6 +214,9 @@ sealed class BrowserForm : Form
         _selectionInfo.ForeColor = Color.FromArgb(66, 78, 90);
         _selectionInfo.Font = new Font("Microsoft YaHei UI", 9.3F);
         detailPanel.Controls.Add(_selectionInfo);
+        // Docking is laid out from the back of the z-order, so the Fill label is brought to the
+        // front to fill only what the title, the preview and the buttons leave.
+        _selectionInfo.BringToFront();
         var actions = new TableLayoutPanel
         {
             Dock = DockStyle.Bottom,
@@ -569,7 +572,7 @@ sealed class BrowserForm : Form
         _ = ScanAsync();
     }
 
-    private static Button CreateCommandButton(string text, Color color, int width)
+    internal static Button CreateCommandButton(string text, Color color, int width)
     {
         var button = new Button
         {
@@ -590,7 +593,7 @@ sealed class BrowserForm : Form
     /// Divides by 1024 until the value drops below 1024 or the largest unit is reached, so 1536
     /// gives "1.5 KB". Values beyond the GB range stay in GB, for example 2 TiB shows as "2048 GB".
     /// </summary>
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         string[] units = { "B", "KB", "MB", "GB" };
         double value = bytes;

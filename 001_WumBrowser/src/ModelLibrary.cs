@@ -84,10 +84,10 @@ internal sealed class ModelLibrary
                     continue;
                 }
 
-                // The check only recognises backslash separators, so backup folders are excluded
-                // only in Windows-style full paths.
-                if (fullPath.Contains("\\backup\\", StringComparison.OrdinalIgnoreCase)
-                    || fullPath.Contains("\\backups\\", StringComparison.OrdinalIgnoreCase))
+                // Separators are unified first, so backup folders are excluded whichever separator
+                // the platform uses.
+                if (fullPath.Replace('\\', '/').Contains("/backup/", StringComparison.OrdinalIgnoreCase)
+                    || fullPath.Replace('\\', '/').Contains("/backups/", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

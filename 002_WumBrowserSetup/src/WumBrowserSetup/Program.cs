@@ -1,6 +1,7 @@
 /*
  * Installs the viewer for the current user from a "payload" folder next to the setup executable,
- * either silently from the command line or through the setup form. Install stops any running
+ * either silently from the command line or through the setup form, and uninstalls it with
+ * --uninstall. Install stops any running
  * copies, mirrors the payload into a per-user program folder, then writes settings, shortcuts, a
  * PowerShell uninstall script, the uninstall registry entry and, optionally, the .wum association.
  * Uninstall removes the shortcuts and registry entries but leaves the files. The generated script
@@ -43,8 +44,15 @@ internal static class Program
                 return 1;
             }
         }
-        // Without --silent the form drives installation, and the exit code is always 0 whatever
-        // happens there.
+        // "--uninstall" anywhere in the arguments, in any case, removes the shortcuts, the
+        // uninstall entry and the association with no UI, and exits 0.
+        if (args.Contains("--uninstall", StringComparer.OrdinalIgnoreCase))
+        {
+            Uninstall();
+            return 0;
+        }
+        // Without either flag the form drives installation, and the exit code is always 0
+        // whatever happens there.
         ApplicationConfiguration.Initialize();
         Application.Run(new SetupForm());
         return 0;
