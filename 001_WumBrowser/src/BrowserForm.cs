@@ -389,7 +389,8 @@ sealed class BrowserForm : Form
         _cards.Controls.Clear();
         foreach (var entry in _visibleEntries)
         {
-            var card = new ModelCard(entry);
+            // A kept selection stays highlighted on its new card.
+            var card = new ModelCard(entry) { IsSelected = entry.Path == _selected?.Path };
             // SelectEntry runs on a plain selection and ShowDetail on activation, so activating a
             // card opens a separate DetailForm.
             card.EntrySelected += SelectEntry;

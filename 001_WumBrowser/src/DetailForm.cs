@@ -65,10 +65,10 @@ sealed class DetailForm : Form
         List<string> lines = ["约束与荷载"];
         try
         {
-            if (!string.IsNullOrWhiteSpace(entry.SidecarPath) && File.Exists(entry.SidecarPath))
+            if (entry.SidecarPath is { } sidecarPath && File.Exists(sidecarPath))
             {
-                var data = SidecarReader.Load(entry.SidecarPath);
-                lines.Add($"旁车数据：{entry.SidecarPath}");
+                var data = SidecarReader.Load(sidecarPath);
+                lines.Add($"旁车数据：{sidecarPath}");
                 lines.Add($"节点 {data.NodeCount}  ·  单元 {data.ElementCount}  ·  荷载工况 {data.LoadCaseCount}  ·  材料 {data.MaterialCount}  ·  断面 {data.SectionCount}");
                 lines.Add($"约束 {data.RestraintCount}  ·  节点荷载 {data.NodalLoadCount}  ·  面荷载 {data.SurfaceLoadCount}  ·  单元荷载 {data.ElementAttributeLoadCount}");
                 AddTable("约束", ["节点", "X", "Y", "Z", "约束自由度"], data.Constraints.Select(row => new object[] { row.Node, row.X, row.Y, row.Z, row.DofText }));

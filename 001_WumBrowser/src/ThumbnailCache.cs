@@ -24,10 +24,10 @@ internal static class ThumbnailCache
         // ReadGeometry.
         cancellationToken.ThrowIfCancellationRequested();
         using var bitmap = ThumbnailRenderer.Render(WumReader.ReadGeometry(entry.Path, 3000, cancellationToken), 640, 420);
-        // The image is saved to a .tmp file first, then moved over the target. Readers therefore
-        // never see a half-written PNG, and a concurrent render of the same model simply replaces
-        // the other.
-        var temporary = target + ".tmp";
+        // The image is saved to a .tmp file of its own first, then moved over the target. Readers
+        // therefore never see a half-written PNG, and a concurrent render of the same model simply
+        // replaces the other.
+        var temporary = $"{target}.{Guid.NewGuid():N}.tmp";
         bitmap.Save(temporary, ImageFormat.Png);
         File.Move(temporary, target, true);
         return target;
