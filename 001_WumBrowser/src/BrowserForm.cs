@@ -13,7 +13,7 @@ namespace WumBrowser;
 sealed class BrowserForm : Form
 {
     internal static readonly Color Navy = Color.FromArgb(24, 53, 82);
-    internal static readonly Color Blue = Color.FromArgb(31, 78, 121);
+    private static readonly Color Blue = Color.FromArgb(31, 78, 121);
     internal static readonly Color Orange = Color.FromArgb(201, 111, 31);
     internal static readonly Color Canvas = Color.FromArgb(242, 246, 250);
 
