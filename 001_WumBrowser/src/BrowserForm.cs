@@ -545,11 +545,18 @@ sealed class BrowserForm : Form
         {
             return;
         }
-        // A false return is reported as a missing executable; the settings path and the model path
-        // are passed through unchanged.
-        if (!SolvoroLauncher.Open(_settings.SolvoroExecutable, _selected.Path))
+        OpenInSolvoro(this, _settings, _selected.Path);
+    }
+
+    /// <summary>
+    /// Shared with DetailForm's button. A false return is reported as a missing executable; the
+    /// settings path and the model path are passed through unchanged.
+    /// </summary>
+    internal static void OpenInSolvoro(IWin32Window owner, AppSettings settings, string modelPath)
+    {
+        if (!SolvoroLauncher.Open(settings.SolvoroExecutable, modelPath))
         {
-            MessageBox.Show(this, "未找到 Solvoro 可执行文件。请确认 Solvoro 已安装。",
+            MessageBox.Show(owner, "未找到 Solvoro 可执行文件。请确认 Solvoro 已安装。",
                 "WUM Viewer Free", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }

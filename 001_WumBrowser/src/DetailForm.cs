@@ -23,14 +23,7 @@ sealed class DetailForm : Form
         header.Controls.Add(new Label { Text = entry.DisplaySubtitle, ForeColor = Color.FromArgb(190, 210, 226), AutoSize = true, Location = new Point(25, 52) });
         var solvoro = BrowserForm.CreateCommandButton("在 Solvoro 中打开", BrowserForm.Orange, 142);
         solvoro.Dock = DockStyle.Right;
-        solvoro.Click += (_, _) =>
-        {
-            if (!SolvoroLauncher.Open(settings.SolvoroExecutable, entry.Path))
-            {
-                MessageBox.Show(this, "未找到 Solvoro 可执行文件。请确认 Solvoro 已安装。",
-                    "WUM Viewer Free", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        };
+        solvoro.Click += (_, _) => BrowserForm.OpenInSolvoro(this, settings, entry.Path);
         header.Controls.Add(solvoro);
 
         var info = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White, BorderStyle = BorderStyle.None };
