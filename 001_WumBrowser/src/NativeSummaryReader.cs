@@ -19,13 +19,12 @@ internal static class NativeSummaryReader
         // Malformed JSON makes Parse throw, and that exception reaches the caller.
         using var document = JsonDocument.Parse(File.ReadAllBytes(path));
         if (!document.RootElement.TryGetProperty("summary", out var value)) return null;
-        // LoadCases is taken from the "loads" key, not from a key named after the property.
         var result = new NativeSummary
         {
             Nodes = TryInt(value, "nodes") ?? 0, Elements = TryInt(value, "elements") ?? 0,
             Materials = TryInt(value, "materials") ?? 0, Sections = TryInt(value, "sections") ?? 0,
             Restraints = TryInt(value, "restraints") ?? 0, NodalLoadRecords = TryInt(value, "nodal_load_records") ?? 0, MemberLoadRecords = TryInt(value, "member_load_records") ?? 0, SurfaceLoadRecords = TryInt(value, "surface_load_records") ?? 0,
-            LoadCases = TryInt(value, "loads") ?? 0
+            LoadCases = TryInt(value, "load_cases") ?? 0
         };
         if (value.TryGetProperty("restraint_samples", out var restraints) && restraints.ValueKind == JsonValueKind.Array)
             foreach (var item in restraints.EnumerateArray())

@@ -40,7 +40,7 @@ public class DetailFormTests
         try
         {
             File.WriteAllText(summary, """
-                {"summary": {"nodes": 8, "elements": 9, "restraints": 4, "loads": 3,
+                {"summary": {"nodes": 8, "elements": 9, "restraints": 4, "load_cases": 3, "loads": 5,
                   "restraint_samples": [{"node": 0, "dof": [1, 2, 3]}],
                   "member_load_samples": [{"index": 4, "case": 1, "type": 2, "direction": 3, "values": [1.5, 0.12345]}]}}
                 """);
