@@ -86,8 +86,9 @@ internal sealed class ModelLibrary
 
                 // Separators are unified first, so backup folders are excluded whichever separator
                 // the platform uses.
-                if (fullPath.Replace('\\', '/').Contains("/backup/", StringComparison.OrdinalIgnoreCase)
-                    || fullPath.Replace('\\', '/').Contains("/backups/", StringComparison.OrdinalIgnoreCase))
+                string unifiedPath = fullPath.Replace('\\', '/');
+                if (unifiedPath.Contains("/backup/", StringComparison.OrdinalIgnoreCase)
+                    || unifiedPath.Contains("/backups/", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
