@@ -62,7 +62,8 @@ sealed class AppSettings
     {
         // Example: with base C:\App, "m" becomes C:\App\m, and of "C:\X" and "c:\x" only the first
         // is kept.
-        Roots = Roots.Where(path => !string.IsNullOrWhiteSpace(path))
+        // A "Roots": null in the file leaves the list null, which counts as empty.
+        Roots = (Roots ?? []).Where(path => !string.IsNullOrWhiteSpace(path))
             .Select(path => Path.IsPathRooted(path) ? Path.GetFullPath(path) : Path.GetFullPath(Path.Combine(SettingsBaseDirectory, path)))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();

@@ -280,15 +280,16 @@ sealed class BrowserForm : Form
     /// <summary>
     /// Cancellation of an older scan is swallowed by the empty catch, so only the newest call
     /// updates the lists. Any other failure is reported in a message box and the previous
-    /// _allEntries stays in place. The cards are cleared before scanning, so the card area stays
-    /// empty while the scan runs.
+    /// _allEntries stays in place and is shown again. The cards are cleared before scanning, so the
+    /// card area stays empty while the scan runs.
     /// </summary>
     private async Task ScanAsync()
     {
         _scanCancellation?.Cancel();
         _scanCancellation = new CancellationTokenSource();
         _cards.SuspendLayout();
-        foreach (Control control in _cards.Controls)
+        // A disposed card leaves the collection at once, so a copy is walked.
+        foreach (Control control in _cards.Controls.Cast<Control>().ToArray())
         {
             control.Dispose();
         }
@@ -311,6 +312,7 @@ sealed class BrowserForm : Form
         }
         catch (Exception exception)
         {
+            ApplyFilter();
             MessageBox.Show(this, "扫描模型目录失败：\n" + exception.Message, "WUM Viewer Free",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
@@ -382,7 +384,8 @@ sealed class BrowserForm : Form
     private void RenderCards()
     {
         _cards.SuspendLayout();
-        foreach (Control control in _cards.Controls)
+        // A disposed card leaves the collection at once, so a copy is walked.
+        foreach (Control control in _cards.Controls.Cast<Control>().ToArray())
         {
             control.Dispose();
         }
@@ -418,6 +421,12 @@ sealed class BrowserForm : Form
         else if (_selected == null || _visibleEntries.All(entry => entry.Path != _selected.Path))
         {
             SelectEntry(_visibleEntries[0]);
+        }
+        else
+        {
+            // A rescan makes new entries, so the kept selection moves to the one for its path.
+            var current = _visibleEntries.First(entry => entry.Path == _selected.Path);
+            if (current != _selected) SelectEntry(current);
         }
     }
 

@@ -64,9 +64,11 @@ internal sealed class ModelLibrary
         {
             IEnumerable<string> files;
             // A root is skipped if enumeration cannot start, so the other roots are still scanned.
+            // Subfolders that cannot be read are skipped where the walk meets them. Hidden files
+            // and folders are not skipped.
             try
             {
-                files = Directory.EnumerateFiles(root, "*.wum", SearchOption.AllDirectories);
+                files = Directory.EnumerateFiles(root, "*.wum", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
             }
             catch
             {
@@ -199,8 +201,8 @@ internal sealed class ModelLibrary
     {
         // Only the root's top level is searched, not subfolders. A file must have "manifest" in
         // its name plus "delivery" or "100". delivery-manifest.json sorts first because true
-        // orders before false when descending.
-        string[] files = Directory.EnumerateFiles(root, "*manifest*.json")
+        // orders before false when descending. A root that cannot be listed gives no manifests.
+        string[] files = Directory.EnumerateFiles(root, "*manifest*.json", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 })
             .Where(path =>
             {
                 string name = Path.GetFileName(path).ToLowerInvariant();

@@ -4,6 +4,7 @@
  * gives null. Absent or non-integer counts become zero. Sample arrays are flattened into
  * comma-joined strings through the small element readers at the bottom.
  */
+using System.Globalization;
 using System.Text.Json;
 
 namespace WumBrowser;
@@ -48,10 +49,13 @@ internal static class NativeSummaryReader
         return result;
     }
     /// <summary>
-    /// Yields null both when the property is absent and when it is not an Int32, such as 2.5 or a
-    /// string. Callers collapse either case to 0.
+    /// Yields null both when the property is absent and when it is not an Int32, such as 2.5, a
+    /// string or null. Callers collapse either case to 0. TryGetInt32 throws on anything but a
+    /// number, so the kind is checked first.
     /// </summary>
-    private static int? TryInt(JsonElement element, string name) => element.TryGetProperty(name, out var value) && value.TryGetInt32(out var i) ? i : null;
-    private static int ReadInt(JsonElement element) => element.TryGetInt32(out var value) ? value : 0;
-    private static string ReadDouble(JsonElement element) => element.TryGetDouble(out var value) ? value.ToString("0.###") : "";
+    private static int? TryInt(JsonElement element, string name) => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var i) ? i : null;
+    private static int ReadInt(JsonElement element) => element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var value) ? value : 0;
+    // The invariant culture keeps the decimal point a point, so it never mixes with the joining
+    // commas.
+    private static string ReadDouble(JsonElement element) => element.ValueKind == JsonValueKind.Number && element.TryGetDouble(out var value) ? value.ToString("0.###", CultureInfo.InvariantCulture) : "";
 }

@@ -73,7 +73,7 @@ internal static class ThumbnailRenderer
         graphics.DrawRectangle(border, 20, 20, width - 40, height - 40);
         using var brush = new SolidBrush(Color.FromArgb(71, 85, 105));
         using var font = new Font("Microsoft YaHei UI", 14, FontStyle.Bold);
-        var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         // Drawing into the inset rectangle wraps long text and centres it both ways inside the
         // border.
         graphics.DrawString(text, font, brush, new RectangleF(20, 20, width - 40, height - 40), format);

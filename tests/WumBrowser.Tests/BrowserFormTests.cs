@@ -25,9 +25,11 @@ public class BrowserFormTests
         var root = WriteLibrary();
         using var form = OpenViewer(root);
         var search = Get<TextBox>(form, "_search");
+        var before = Cards(form);
 
         search.Text = "TRUSS";
         PumpUntil(() => Cards(form).Length == 1);
+        Assert.All(before, card => Assert.True(card.IsDisposed));
         Assert.Equal("truss_002.wum", Path.GetFileName(Cards(form)[0].Entry.Path));
         Assert.StartsWith("显示 1 / 4", Get<Label>(form, "_status").Text);
 
@@ -89,6 +91,7 @@ public class BrowserFormTests
         var root = WriteLibrary();
         using var form = OpenViewer(root);
         WriteFrame(Path.Combine(root, "new_007.wum"));
+        var before = Cards(form);
 
         var first = (Task)Call(form, "ScanAsync")!;
         var second = (Task)Call(form, "ScanAsync")!;
@@ -96,6 +99,7 @@ public class BrowserFormTests
 
         Assert.Equal(5, Cards(form).Length);
         Assert.StartsWith("显示 5 / 5", Get<Label>(form, "_status").Text);
+        Assert.All(before, card => Assert.True(card.IsDisposed));
     });
 
     [Fact]

@@ -37,18 +37,22 @@ public class DetailFormTests
         var plain = new ModelLibrary(new AppSettings { Roots = [WriteLibrary()] }).Scan()[2];
         Directory.CreateDirectory(Summaries);
         var summary = Path.Combine(Summaries, "005.json");
+        var culture = Thread.CurrentThread.CurrentCulture;
         try
         {
+            // Non-numbers read as 0 or blank, and a decimal-comma culture keeps the points.
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             File.WriteAllText(summary, """
-                {"summary": {"nodes": 8, "elements": 9, "restraints": 4, "load_cases": 3, "loads": 5,
-                  "restraint_samples": [{"node": 0, "dof": [1, 2, 3]}],
-                  "member_load_samples": [{"index": 4, "case": 1, "type": 2, "direction": 3, "values": [1.5, 0.12345]}]}}
+                {"summary": {"nodes": 8, "elements": 9, "restraints": 4, "load_cases": 3, "loads": 5, "materials": "2", "sections": null,
+                  "restraint_samples": [{"node": 0, "dof": [1, 2, "x"]}],
+                  "member_load_samples": [{"index": 4, "case": 1, "type": 2, "direction": 3, "values": [1.5, "a", 0.12345]}]}}
                 """);
             using (var form = new DetailForm(plain, new AppSettings()))
             {
                 Assert.Equal(["模型信息", "约束样本 (1)", "杆件荷载样本 (1)"], Tabs(form).TabPages.Cast<TabPage>().Select(page => page.Text));
-                Assert.Equal(["4", "1", "2", "3", "1.5,0.123"], Row(Tabs(form).TabPages[2], 0));
-                Assert.Contains("节点 8  ·  单元 9  ·  荷载工况 3", Info(form));
+                Assert.Equal(["0", "1,2,0"], Row(Tabs(form).TabPages[1], 0));
+                Assert.Equal(["4", "1", "2", "3", "1.5,,0.123"], Row(Tabs(form).TabPages[2], 0));
+                Assert.Contains("节点 8  ·  单元 9  ·  荷载工况 3  ·  材料 0  ·  断面 0", Info(form));
             }
 
             File.WriteAllText(summary, "{ broken");
@@ -66,6 +70,7 @@ public class DetailFormTests
         }
         finally
         {
+            Thread.CurrentThread.CurrentCulture = culture;
             File.Delete(summary);
         }
     });
