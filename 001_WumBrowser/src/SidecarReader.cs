@@ -121,14 +121,15 @@ internal static class SidecarReader
         => root.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.Array ? el.GetArrayLength() : 0;
     /// <summary>
     /// TryGetInt32 fails on fractional or out-of-range numbers such as 1.5, and the result is then
-    /// null rather than a truncated value.
+    /// null rather than a truncated value. Both Try methods throw on anything but a number, so
+    /// every numeric helper checks the kind first and a string or null reads as missing.
     /// </summary>
     private static int? TryInt(JsonElement element, string name)
-        => element.TryGetProperty(name, out var el) && el.TryGetInt32(out var v) ? v : null;
+        => element.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out var v) ? v : null;
     private static double? TryDouble(JsonElement element, string name)
-        => element.TryGetProperty(name, out var el) && el.TryGetDouble(out var v) ? v : null;
+        => element.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out var v) ? v : null;
     /// <summary>
-    /// This is the only helper that checks the value kind, so a non-string field returns null.
+    /// A non-string field returns null.
     /// </summary>
     private static string? TryString(JsonElement element, string name)
         => element.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.String ? el.GetString() : null;
@@ -136,8 +137,8 @@ internal static class SidecarReader
     /// ReadInt and ReadDouble serve array entries, which have no name to look up, and turn a failed
     /// read into zero.
     /// </summary>
-    private static int ReadInt(JsonElement element) => element.TryGetInt32(out var v) ? v : 0;
-    private static double ReadDouble(JsonElement element) => element.TryGetDouble(out var v) ? v : 0.0;
+    private static int ReadInt(JsonElement element) => element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var v) ? v : 0;
+    private static double ReadDouble(JsonElement element) => element.ValueKind == JsonValueKind.Number && element.TryGetDouble(out var v) ? v : 0.0;
 }
 
 internal sealed record NativeRestraintSample(int Node, string DofText);

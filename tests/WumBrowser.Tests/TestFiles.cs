@@ -87,12 +87,13 @@ internal static class TestFiles
               {"id": 2, "name": "桁架", "category": "桁架", "wum_path": "elsewhere/truss_002.wum"}
             ]}
             """);
+        // A few numbers are written as strings; they read as 0 or as missing.
         File.WriteAllText(Path.Combine(root, "frame_001_参考模型.json"), """
             {"nodes": [{"id": 0, "x": 0, "y": 0, "z": 0}, {"id": 1, "x": 6, "y": 0, "z": 0}],
              "elements": [{"id": 5, "type": "beam", "dead": 1.5, "live": 2}], "load_cases": 2,
-             "restraints": [{"node": 0, "dof": [1, 2, 3]}, {"node": 1, "dof": [1, 2, 3, 4, 5, 6]}],
-             "loads": {"nodal": [{"node": 4, "case": 1, "forces": [10, 0, -5]}],
-                       "surface": [{"element": 8, "case": 2, "type": 1, "direction": 3, "value": -2.5, "face": 1}]},
+             "restraints": [{"node": 0, "dof": [1, 2, "3"]}, {"node": 1, "dof": [1, 2, 3, 4, 5, 6]}],
+             "loads": {"nodal": [{"node": 4, "case": 1, "forces": [10, "0", -5]}],
+                       "surface": [{"element": 8, "case": 2, "type": 1, "direction": 3, "value": "-2.5", "face": "1"}]},
              "materials": [{"id": 1, "kind": "C30", "grade": 30}], "sections": [{"id": 1, "width": 0.3, "height": 0.6}]}
             """);
         return root;
