@@ -302,8 +302,7 @@ sealed class BrowserForm : Form
             var library = new ModelLibrary(_settings);
             // ModelLibrary.Scan runs on the thread pool so the window stays responsive; the code
             // after the await resumes on the UI thread and may touch controls directly.
-            var entries = await Task.Run(() => library.Scan(_scanCancellation.Token), _scanCancellation.Token);
-            _allEntries = entries;
+            _allEntries = await Task.Run(() => library.Scan(_scanCancellation.Token), _scanCancellation.Token);
             PopulateFilters();
             ApplyFilter();
         }

@@ -63,7 +63,7 @@ internal static partial class WumReader
             1 or 4 => 1,
             2 or 6 or 11 or 12 or 14 or 15 or 16 or 98 or 99 => 2,
             7 or 8 or 9 or 21 or 22 or 23 => 4,
-            _ => Math.Clamp(4, 1, 4)
+            _ => 4
         };
         var nodes = new List<int>(arity);
         // The loop stops at the first index outside [0, nodeCount), so the list can be shorter

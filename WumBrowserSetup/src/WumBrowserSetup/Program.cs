@@ -8,7 +8,6 @@
  * also deletes the install folder. Optional steps swallow their own failures, so a partial install
  * still completes.
  */
-using System.IO.Compression;
 using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Win32;
