@@ -26,7 +26,7 @@ internal static class SidecarReader
 
         // LoadCaseCount reads a plain integer field, while the other counts are array lengths, so
         // a missing or non-array key gives 0.
-        var d = new SidecarData
+        var data = new SidecarData
         {
             NodeCount = Count(root, "nodes"),
             ElementCount = Count(root, "elements"),
@@ -56,7 +56,7 @@ internal static class SidecarReader
                 // An unknown node id yields the default tuple, so its row shows coordinates
                 // (0,0,0).
                 var (x, y, z) = nodes.GetValueOrDefault(node);
-                d.Constraints.Add(new ConstraintRow(node, x, y, z, dofText));
+                data.Constraints.Add(new ConstraintRow(node, x, y, z, dofText));
             }
 
         if (root.TryGetProperty("loads", out var loadsEl) && loadsEl.ValueKind == JsonValueKind.Object)
@@ -70,7 +70,7 @@ internal static class SidecarReader
                     var forces = n.TryGetProperty("forces", out var fEl) && fEl.ValueKind == JsonValueKind.Array
                         ? fEl.EnumerateArray().Select(ReadDouble).ToArray()
                         : Array.Empty<double>();
-                    d.NodalLoads.Add(new NodalLoadRow(
+                    data.NodalLoads.Add(new NodalLoadRow(
                         TryInt(n, "node") ?? 0, TryInt(n, "case") ?? 0,
                         forces.ElementAtOrDefault(0), forces.ElementAtOrDefault(1), forces.ElementAtOrDefault(2),
                         forces.ElementAtOrDefault(3), forces.ElementAtOrDefault(4), forces.ElementAtOrDefault(5)));
@@ -78,7 +78,7 @@ internal static class SidecarReader
 
             if (loadsEl.TryGetProperty("surface", out var surEl) && surEl.ValueKind == JsonValueKind.Array)
                 foreach (var s in surEl.EnumerateArray())
-                    d.SurfaceLoads.Add(new SurfaceLoadRow(
+                    data.SurfaceLoads.Add(new SurfaceLoadRow(
                         TryInt(s, "element") ?? 0, TryInt(s, "case") ?? 0, TryInt(s, "type") ?? 0,
                         TryInt(s, "direction") ?? 0, TryDouble(s, "value") ?? 0, TryInt(s, "face") ?? 0));
         }
@@ -91,7 +91,7 @@ internal static class SidecarReader
                 // Elements carrying neither dead nor live are skipped. If only one is present, the
                 // other stays null in the row.
                 if (dead == null && live == null) continue;
-                d.ElementLoads.Add(new ElementLoadRow(TryInt(e, "id") ?? 0, TryString(e, "type") ?? "", dead, live));
+                data.ElementLoads.Add(new ElementLoadRow(TryInt(e, "id") ?? 0, TryString(e, "type") ?? "", dead, live));
             }
 
         // 材料 / 断面 (なくても読める)
@@ -103,18 +103,18 @@ internal static class SidecarReader
                 double? grade = TryDouble(m, "grade");
                 // The grade is formatted with at most one decimal, so 235.0 shows as "235" and
                 // 20.5 as "20.5". Without a grade, only the kind is shown.
-                d.Materials.Add(new NamedValue($"材料 {id}", grade is { } g ? $"{kind}  {g:0.#}" : kind));
+                data.Materials.Add(new NamedValue($"材料 {id}", grade is { } g ? $"{kind}  {g:0.#}" : kind));
             }
         if (root.TryGetProperty("sections", out var secEl) && secEl.ValueKind == JsonValueKind.Array)
             foreach (var s in secEl.EnumerateArray())
             {
                 int id = TryInt(s, "id") ?? 0;
                 double? w = TryDouble(s, "width"), h = TryDouble(s, "height");
-                d.Sections.Add(new NamedValue($"断面 {id}",
+                data.Sections.Add(new NamedValue($"断面 {id}",
                     w is { } ww && h is { } hh ? $"{ww:0.###} × {hh:0.###} m" : ""));
             }
 
-        return d;
+        return data;
     }
 
     private static int Count(JsonElement root, string name)

@@ -47,14 +47,14 @@ internal static class ThumbnailRenderer
         // The offsets centre the projected box on the canvas. Y is added here and subtracted at
         // draw time because screen Y grows downward.
         var offsetY = height / 2.0 + (minY + maxY) * scale / 2.0;
-        using var color = new Pen(Color.FromArgb(67, 104, 132), 1.05f);
+        using var pen = new Pen(Color.FromArgb(67, 104, 132), 1.05f);
         foreach (var line in geometry.SampleLines)
         {
             // The unsigned casts reject negative and too-large indices in a single comparison, and
             // such lines are skipped without notice.
             if ((uint)line.A >= (uint)projected.Length || (uint)line.B >= (uint)projected.Length) continue;
             var a = projected[line.A]; var b = projected[line.B];
-            graphics.DrawLine(color, (float)(offsetX + a.X * scale), (float)(offsetY - a.Y * scale), (float)(offsetX + b.X * scale), (float)(offsetY - b.Y * scale));
+            graphics.DrawLine(pen, (float)(offsetX + a.X * scale), (float)(offsetY - a.Y * scale), (float)(offsetX + b.X * scale), (float)(offsetY - b.Y * scale));
         }
         using var brush = new SolidBrush(Color.FromArgb(31, 78, 121));
         using var font = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
